@@ -1,0 +1,9 @@
+namespace PrivateAccess.Windows.Models;
+
+public sealed record AllowedTarget(
+    string OriginalValue,
+    string? Scheme,
+    string Host,
+    int Port,
+    string? Path,
+    bool IsIpAddress);
