@@ -2,7 +2,6 @@ using System.Net;
 using System.Net.Http;
 using System.Net.NetworkInformation;
 using System.Text.Json;
-using PrivateAccess.Windows.Configuration;
 using PrivateAccess.Windows.Models;
 
 namespace PrivateAccess.Windows.Services;
