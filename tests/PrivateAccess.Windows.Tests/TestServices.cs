@@ -7,6 +7,8 @@ namespace PrivateAccess.Windows.Tests;
 /// </summary>
 public sealed class TestServices : IDisposable
 {
+    public static readonly string StubsDirectory = FindStubsDirectory();
+
     public TestServices()
     {
         var directory = Directory.CreateTempSubdirectory("bcpa-test-").FullName;
@@ -17,8 +19,8 @@ public sealed class TestServices : IDisposable
             Path.Combine(directory, "service-state.json"),
             Path.Combine(directory, "provisioning-state.json"),
             Path.Combine(directory, "wg-client.conf"),
-            Path.Combine(directory, "wireguard.exe"),
-            Path.Combine(directory, "wg.exe"));
+            Path.Combine(StubsDirectory, "wireguard.exe"),
+            Path.Combine(StubsDirectory, "wg.exe"));
     }
 
     public AppPaths Paths { get; }
@@ -38,4 +40,15 @@ public sealed class TestServices : IDisposable
     }
 
     public void Dispose() => Directory.Delete(Paths.StateDirectory, recursive: true);
+
+    private static string FindStubsDirectory()
+    {
+        var directory = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!Directory.Exists(Path.Combine(directory.FullName, "stubs")))
+        {
+            directory = directory.Parent ?? throw new InvalidOperationException("stubs/ was not found above the test output.");
+        }
+
+        return Path.Combine(directory.FullName, "stubs");
+    }
 }

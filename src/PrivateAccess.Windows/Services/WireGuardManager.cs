@@ -10,7 +10,7 @@ namespace PrivateAccess.Windows.Services;
 public sealed class WireGuardManager
 {
     private const string WireGuardMsiBaseUrl = "https://download.wireguard.com/windows-client/";
-    private const string ProvisioningUrl = "http://203.0.113.10:8088/provision";
+    private static string ProvisioningUrl => Environment.GetEnvironmentVariable("PRIVATE_ACCESS_PROVISIONING_URL") ?? "http://203.0.113.10:8088/provision";
     private const string ProvisioningToken = "PROVISIONING_TOKEN_PLACEHOLDER";
 
     private readonly AppPaths _paths;
