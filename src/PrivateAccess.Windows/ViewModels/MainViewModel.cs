@@ -12,6 +12,7 @@ public sealed class MainViewModel : ViewModelBase
     private readonly FileLogger _logger;
     private readonly DispatcherTimer _targetRefreshTimer;
     private string _allowedTargetInput = string.Empty;
+    private string _loadedTargetInput = string.Empty;
     private string _validationMessage = string.Empty;
     private string _errorMessage = string.Empty;
     private ConnectionStatus _status = ConnectionStatus.Disconnected;
@@ -33,7 +34,23 @@ public sealed class MainViewModel : ViewModelBase
         {
             Interval = TimeSpan.FromSeconds(2)
         };
-        _targetRefreshTimer.Tick += async (_, _) => await RefreshTargetsAsync();
+        _targetRefreshTimer.Tick += async (_, _) =>
+        {
+            _targetRefreshTimer.Stop();
+            try
+            {
+                await RefreshTargetsAsync();
+            }
+            catch (Exception ex)
+            {
+                _logger.Error(ex.ToString());
+                ErrorMessage = ex.Message;
+            }
+            finally
+            {
+                _targetRefreshTimer.Start();
+            }
+        };
         _targetRefreshTimer.Start();
         _ = InitializeAndAutoStartAsync();
     }
@@ -130,11 +147,14 @@ public sealed class MainViewModel : ViewModelBase
         var latest = targets.Count > 0
             ? string.Join(Environment.NewLine, targets.Select(target => target.OriginalValue))
             : string.Empty;
-        if (!AllowedTargetInput.Equals(latest, StringComparison.Ordinal))
+        if (AllowedTargetInput.Equals(_loadedTargetInput, StringComparison.Ordinal) &&
+            !AllowedTargetInput.Equals(latest, StringComparison.Ordinal))
         {
             AllowedTargetInput = latest;
             RaisePropertyChanged(nameof(CurrentTargetDisplay));
         }
+
+        _loadedTargetInput = latest;
 
         if (Status is ConnectionStatus.Connected or ConnectionStatus.Connecting &&
             !await _coordinator.ShouldAutoStartAsync())
@@ -216,7 +236,16 @@ public sealed class MainViewModel : ViewModelBase
         }
 
         var url = GetTargetLines().First();
-        Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
+        try
+        {
+            Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
+        }
+        catch (Exception ex)
+        {
+            _logger.Error(ex.ToString());
+            ErrorMessage = ex.Message;
+        }
+
         return Task.CompletedTask;
     }
 
