@@ -1,4 +1,5 @@
 using System.Windows;
+using PrivateAccess.Windows.Services;
 
 namespace PrivateAccess.Windows;
 
@@ -17,7 +18,7 @@ public partial class App : Application
         {
             return;
         }
-        await PrivateAccess.Windows.Services.Bootstrapper.InitializeAsync();
+        await Bootstrapper.InitializeAsync();
     }
 
     private static async Task<bool> TryHandleMaintenanceCommandAsync(IReadOnlyList<string> args)
@@ -29,8 +30,7 @@ public partial class App : Application
             return false;
         }
 
-        (PrivateAccess.Windows.Services.ApplicationCoordinator coordinator, PrivateAccess.Windows.Services.FileLogger logger) =
-            PrivateAccess.Windows.Services.Bootstrapper.CreateServices();
+        var (coordinator, logger) = Bootstrapper.CreateServices();
         try
         {
             if (args[0].Equals(ReleaseCommand, StringComparison.Ordinal) && args.Count == 3)
