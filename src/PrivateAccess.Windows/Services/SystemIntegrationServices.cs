@@ -54,11 +54,11 @@ public sealed class WindowsFirewallManager
     public async Task RemoveRulesAsync()
     {
         await RunPowerShellAsync("Set-NetFirewallProfile -Profile Domain,Private,Public -DefaultOutboundAction Allow", ignoreFailure: true);
-        await RunNetshAsync("advfirewall firewall delete rule name=\"PRIVATE_ACCESS_APP_ALLOW_WG\"", ignoreFailure: true);
-        await RunNetshAsync("advfirewall firewall delete rule name=\"PRIVATE_ACCESS_APP_ALLOW_TARGET\"", ignoreFailure: true);
-        await RemovePrefixedRulesAsync("PRIVATE_ACCESS_APP_ALLOW_TARGET_*");
-        await RunNetshAsync("advfirewall firewall delete rule name=\"PRIVATE_ACCESS_APP_BLOCK_TCP\"", ignoreFailure: true);
-        await RunNetshAsync("advfirewall firewall delete rule name=\"PRIVATE_ACCESS_APP_BLOCK_UDP\"", ignoreFailure: true);
+        await RunNetshAsync($"advfirewall firewall delete rule name=\"{AllowPrefix}_WG\"", ignoreFailure: true);
+        await RunNetshAsync($"advfirewall firewall delete rule name=\"{AllowPrefix}_TARGET\"", ignoreFailure: true);
+        await RemovePrefixedRulesAsync($"{AllowPrefix}_TARGET_*");
+        await RunNetshAsync($"advfirewall firewall delete rule name=\"{BlockPrefix}_TCP\"", ignoreFailure: true);
+        await RunNetshAsync($"advfirewall firewall delete rule name=\"{BlockPrefix}_UDP\"", ignoreFailure: true);
         await RemoveDnsRulesAsync();
     }
 
@@ -103,7 +103,7 @@ public sealed class WindowsFirewallManager
 
     private async Task RemoveDnsRulesAsync()
     {
-        await _runner.RunAsync("powershell", "-NoProfile -Command \"Get-NetFirewallRule | Where-Object { $_.DisplayName -like 'PRIVATE_ACCESS_APP_ALLOW_DNS_*' } | Remove-NetFirewallRule\"");
+        await _runner.RunAsync("powershell", $"-NoProfile -Command \"Get-NetFirewallRule | Where-Object {{ $_.DisplayName -like '{AllowPrefix}_DNS_*' }} | Remove-NetFirewallRule\"");
     }
 
     private async Task RemovePrefixedRulesAsync(string pattern)
